@@ -346,7 +346,7 @@ namespace TCPServer
 		internal static int GetChgrFromSerial(string serial, string map)
 		{
 			int index = map.IndexOf("A" + serial);
-			return index / 10;
+			return index < 0 ? index : index / 10;
 		}
 
 		internal static string GetSerialFromChgr(int chgr, string map)
@@ -396,7 +396,7 @@ namespace TCPServer
 						if ((slot > 199) || (slot < 0))
 							break;
 
-						tempchgr = GetChgrFromSerial(inmsg.Substring(4, 10), physicalmap);
+						tempchgr = GetChgrFromSerial(inmsg.Substring(5, 9), physicalmap);
 						
 						if (tempchgr < 0)
 							break;
@@ -590,6 +590,7 @@ namespace TCPServer
 						serverSocket.Disconnect(true); // Done Listening for now
 						serverSocket = tcpServerListener.Server;
 						tcpServerListener.BeginAcceptSocket(callback, serverSocket);
+						break; // the next client is served by the callback just armed: Mono's Disconnect(true) on the listener would not end this loop
 					}
 					catch
 					{
@@ -669,6 +670,7 @@ namespace TCPServer
 				{
 					config.Reload();
 					config.port = newserverport.ToString();
+					config.changermap = config.changermap; // Mono saves a setting left at its default as empty
 					config.Save();
 				}
 			}

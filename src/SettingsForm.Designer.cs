@@ -14,7 +14,7 @@ namespace TCPServer
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("A000000000A000000000A000000000A000000000A000000000A000000000A000000000A00000" +
-            "0000A000000000A000000000A000000000")]
+            "0000A000000000A000000000")]
         public string changermap {
             get {
                 return ((string)(this["changermap"]));
