@@ -212,6 +212,7 @@ namespace TCPServer
 
 		private void button2_Click(object sender, EventArgs e)
 		{
+			notifyIcon1.Visible = false; // else Mono's finalizer hangs in X at exit with the icon still shown
             if (connected == true)
             {
                 serverlog.Items.Add(DateTime.Today.ToString() + ": Stopping server.");
@@ -587,7 +588,14 @@ namespace TCPServer
 				{
 					try
 					{
-						serverSocket.Disconnect(true); // Done Listening for now
+						try
+						{
+							serverSocket.Disconnect(true); // Done Listening for now
+						}
+						catch (SocketException)
+						{
+							// the client reset the connection: accept the next one all the same
+						}
 						serverSocket = tcpServerListener.Server;
 						tcpServerListener.BeginAcceptSocket(callback, serverSocket);
 						break; // the next client is served by the callback just armed: Mono's Disconnect(true) on the listener would not end this loop

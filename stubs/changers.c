@@ -4,7 +4,8 @@
  * two DLLs to this library.
  * The changers attached, in order, are the 9-digit serial numbers in VAIO_CHANGERS, separated by
  * spaces (unset: none). Each has 200 slots, each holding a disc at start, and one drive (address 0),
- * empty at start. The state lives as long as the process. */
+ * empty at start. They are the only devices: only their interface class, GUID_DEVINTERFACE_MEDIUMCHANGER,
+ * enumerates any. The state lives as long as the process. */
 #include <stddef.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -17,6 +18,7 @@
 #define CHANGER_DRIVE 4
 #define READ_ELEMENT_STATUS 5
 #define MOVE_MEDIUM 9
+#define DIGCF_DEVICEINTERFACE 0x10
 
 /* The layouts VAIOChgr declares */
 typedef struct __attribute__((packed)) { int32_t type; uint32_t address; } element;
@@ -39,6 +41,9 @@ static struct {
 	int drive;         /* slot of the disc in the drive, -1: empty */
 } changers[MAX_CHANGERS];
 static int attached = -1;
+static const uint8_t changer_interface[16] = /* {53f56310-b6bf-11d0-94f2-00a0c91efb8b} as a Guid lays it out */
+	{ 0x10, 0x63, 0xf5, 0x53, 0xbf, 0xb6, 0xd0, 0x11, 0x94, 0xf2, 0x00, 0xa0, 0xc9, 0x1e, 0xfb, 0x8b };
+#define CHANGER_SET ((void *)1) /* the device information set of the changers; (void *)2: an empty one */
 
 static void attach(void)
 {
@@ -55,19 +60,19 @@ static void attach(void)
 
 static void device_path(char *path, size_t size, int chgr)
 {
-	snprintf(path, size, "\\\\?\\scsi#changer&ven_sony&prod_vgp-xl1b#%s#{53f5630d-b6bf-11d0-94f2-00a0c91efb8b}",
+	snprintf(path, size, "\\\\?\\scsi#changer&ven_sony&prod_vgp-xl1b#%s#{53f56310-b6bf-11d0-94f2-00a0c91efb8b}",
 		changers[chgr].serial);
 }
 
 void *SetupDiGetClassDevsA(void *class_guid, uint32_t enumerator, void *parent, uint32_t flags)
 {
 	attach();
-	return (void *)1;
+	return memcmp(class_guid, changer_interface, 16) == 0 && (flags & DIGCF_DEVICEINTERFACE) ? CHANGER_SET : (void *)2;
 }
 
 int SetupDiEnumDeviceInfo(void *set, uint32_t index, void *info)
 {
-	return index < (uint32_t)attached;
+	return set == CHANGER_SET && index < (uint32_t)attached;
 }
 
 int SetupDiGetDeviceRegistryPropertyA(void *set, void *info, uint32_t property, uint32_t type,
@@ -79,7 +84,7 @@ int SetupDiGetDeviceRegistryPropertyA(void *set, void *info, uint32_t property, 
 
 int SetupDiEnumDeviceInterfaces(void *set, void *info, void *class_guid, uint32_t index, interface_data *data)
 {
-	if (index >= (uint32_t)attached)
+	if (set != CHANGER_SET || memcmp(class_guid, changer_interface, 16) != 0 || index >= (uint32_t)attached)
 		return 0;
 	data->flags = 1;
 	data->reserved = index;

@@ -49,9 +49,15 @@ namespace CQVGPServer.Tests
 					catch (SocketException) when (DateTime.Now < until) { }
 			}
 
+			public bool Exits()
+			{
+				return process.WaitForExit(15000);
+			}
+
 			public void Dispose()
 			{
-				process.Kill();
+				if (!process.HasExited)
+					process.Kill();
 				process.WaitForExit();
 				Directory.Delete(home, true);
 			}
@@ -84,6 +90,14 @@ namespace CQVGPServer.Tests
 		static Process Run(string file, string arguments)
 		{
 			return Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false });
+		}
+
+		// Double-clicks the tray icon (trayer shows it) to show the window, then clicks the button
+		static void ClickInWindow(string button)
+		{
+			var show = Run("xdotool", "search --sync --name ^panel$ mousemove --window %1 12 12 click --repeat 2 --delay 100 1"
+				+ " search --sync --onlyvisible --name \"" + button + "\" mousemove --window %1 20 10 click 1");
+			Assert.True(show.WaitForExit(20000), "the window did not show");
 		}
 
 		[Fact]
@@ -183,12 +197,30 @@ namespace CQVGPServer.Tests
 				using (var client = program.Connect())
 				{
 					Assert.Equal("(MAPok)", client.Ask("(MAP0A987654321)"));
-					var show = Run("xdotool", "search --sync --name ^panel$ mousemove --window %1 12 12 click --repeat 2 --delay 100 1"
-						+ " search --sync --onlyvisible --name \"Reset Changer Maps\" mousemove --window %1 20 10 click 1");
-					Assert.True(show.WaitForExit(20000), "the window did not show");
+					ClickInWindow("Reset Changer Maps");
 					Thread.Sleep(1000);
 					Assert.Equal("(CHG0A123456789)", client.Ask("(CHG0M)"));
 					Assert.Equal("(CHG1A987654321)", client.Ask("(CHG1M)"));
+				}
+			}
+			finally
+			{
+				tray.Kill();
+			}
+		}
+
+		[Fact]
+		public void StopServer_AfterAClient_Exits()
+		{
+			var tray = Run("trayer", "--edge bottom --widthtype request --heighttype pixel --height 24");
+			try
+			{
+				using (var program = new Program(""))
+				{
+					using (var client = program.Connect())
+						Assert.Equal("(SVRok)", client.Ask("(REQ)"));
+					ClickInWindow("Stop Server");
+					Assert.True(program.Exits(), "the program did not exit");
 				}
 			}
 			finally

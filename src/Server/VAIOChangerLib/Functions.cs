@@ -448,7 +448,7 @@ namespace VAIOChanger
             Guid Mediumchanger = new Guid();
             Mediumchanger = Guid.Empty;
             Mediumchanger = new Guid(0xCE5939AE, 0xebde, 0x11d0, 0xb1, 0x81, 0, 0, 0xf8, 0x75, 0x3e, 0xc4);
-            Guid StGuid = new Guid(0x53f5630d, 0xb6bf, 0x11d0, 0x94, 0xf2, 0, 0xa0, 0xc9, 0x1e, 0xfb, 0x8b);
+            Guid StGuid = new Guid(0x53f56310, 0xb6bf, 0x11d0, 0x94, 0xf2, 0, 0xa0, 0xc9, 0x1e, 0xfb, 0x8b); // medium changer interfaces
             IntPtr hDevInfo;
                 hDevInfo = SetupDiGetClassDevsA(ref StGuid, 0, System.IntPtr.Zero, DIGCF_PRESENT | DIGCF_DEVICEINTERFACE);
                 bool BUStatus;
