@@ -18,7 +18,6 @@
 #define CHANGER_DRIVE 4
 #define READ_ELEMENT_STATUS 5
 #define MOVE_MEDIUM 9
-#define DIGCF_DEVICEINTERFACE 0x10
 
 /* The layouts VAIOChgr declares */
 typedef struct __attribute__((packed)) { int32_t type; uint32_t address; } element;
@@ -67,7 +66,7 @@ static void device_path(char *path, size_t size, int chgr)
 void *SetupDiGetClassDevsA(void *class_guid, uint32_t enumerator, void *parent, uint32_t flags)
 {
 	attach();
-	return memcmp(class_guid, changer_interface, 16) == 0 && (flags & DIGCF_DEVICEINTERFACE) ? CHANGER_SET : (void *)2;
+	return memcmp(class_guid, changer_interface, 16) == 0 ? CHANGER_SET : (void *)2;
 }
 
 int SetupDiEnumDeviceInfo(void *set, uint32_t index, void *info)
