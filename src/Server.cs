@@ -364,8 +364,7 @@ namespace TCPServer
 			IntPtr currenthandle = new System.IntPtr();
 
 			bool nulldisc = false;
-			int commandhraw = ("(---(REQ(MNT(STS(MAP(CHG(STO".IndexOf(cmd)) / 4;
-			cmdhdr commandcode = (cmdhdr)commandhraw;
+			cmdhdr commandcode = (cmdhdr)("(---(REQ(MNT(STS(MAP(CHG(STO".IndexOf(cmd) / 4);
 			int changer = 0;
 			int ret = 0;
 			int slot = 0;

@@ -30,7 +30,7 @@ namespace VAIOChanger
         public const UInt32 GENERIC_READ = 0x80000000;
         public const UInt32 FILE_SHARE_READ = 0x00000001;
         public const UInt32 GENERIC_WRITE = 0x40000000;
-        public const UInt32 OPEN_EXISTING = (uint)3; 
+        public const UInt32 OPEN_EXISTING = 3; 
         
         public const int MAX_VOLUME_ID_SIZE = 36;
         private const int MAX_VOLUME_TEMPLATE_SIZE = 40;
@@ -445,9 +445,7 @@ namespace VAIOChanger
 
         public static int EnumerateDevices(UInt32 DeviceIndex, string ClassName, ref string DeviceName)
         {
-            Guid Mediumchanger = new Guid();
-            Mediumchanger = Guid.Empty;
-            Mediumchanger = new Guid(0xCE5939AE, 0xebde, 0x11d0, 0xb1, 0x81, 0, 0, 0xf8, 0x75, 0x3e, 0xc4);
+            Guid Mediumchanger = new Guid(0xCE5939AE, 0xebde, 0x11d0, 0xb1, 0x81, 0, 0, 0xf8, 0x75, 0x3e, 0xc4);
             Guid StGuid = new Guid(0x53f56310, 0xb6bf, 0x11d0, 0x94, 0xf2, 0, 0xa0, 0xc9, 0x1e, 0xfb, 0x8b); // medium changer interfaces
             IntPtr hDevInfo;
                 hDevInfo = SetupDiGetClassDevsA(ref StGuid, 0, System.IntPtr.Zero, DIGCF_PRESENT | DIGCF_DEVICEINTERFACE);
@@ -587,8 +585,6 @@ namespace VAIOChanger
         {
             int rv = 0;
             int disc_slot = -1;
-            uint hslot = 0;
-            IntPtr hAddress = (IntPtr)hslot;
             bool full = false;
             rv = GetDriveStatus(chgr, drv, ref full, ref  disc_slot);
             if (rv < 0) return rv;
@@ -630,7 +626,7 @@ namespace VAIOChanger
             length = (uint)Marshal.SizeOf(ce);
             buffer = Marshal.AllocHGlobal((int)length);
             Marshal.StructureToPtr(ce, buffer, true);
-            result = DeviceIoControl(hHandle, IOCTL_CHANGER_MOVE_MEDIUM, (IntPtr) buffer, length, IntPtr.Zero, 0, ref bytesReturned, IntPtr.Zero);
+            result = DeviceIoControl(hHandle, IOCTL_CHANGER_MOVE_MEDIUM, buffer, length, IntPtr.Zero, 0, ref bytesReturned, IntPtr.Zero);
             if (result == true)
             {
                 CloseHandle(hHandle);
