@@ -412,18 +412,18 @@ namespace VAIOChanger
         public static int InitChanger(int chgrnum, out string serial, out IntPtr m_hChanger)
         {
             serial = "000000000";
-            IntPtr HandleToChangerDevice = new IntPtr(-1);
+            IntPtr InvalidHandleValue = new IntPtr(-1);
             string strChangerName = "";
             int rv = 0;
             int i = 0;
-            m_hChanger = HandleToChangerDevice;
+            m_hChanger = InvalidHandleValue;
             rv = EnumerateDevices((uint)chgrnum, "MEDIUMCHANGER", ref strChangerName);
             if (rv < 0)
             {
                 return (-1);
             }
             i = strChangerName.LastIndexOf("#{");
-            if (i > FILE_DEVICE_NETWORK_FILE_SYSTEM)
+            if (i > 20)
             {
                 serial = strChangerName.Substring(i - 9, 9);
             }
@@ -434,7 +434,7 @@ namespace VAIOChanger
             OPEN_EXISTING,
             0, 
             IntPtr.Zero);
-            if (m_hChanger == HandleToChangerDevice)
+            if (m_hChanger == InvalidHandleValue)
             {
                 return (-2);
             }
@@ -449,17 +449,17 @@ namespace VAIOChanger
             Guid StGuid = new Guid(0x53f56310, 0xb6bf, 0x11d0, 0x94, 0xf2, 0, 0xa0, 0xc9, 0x1e, 0xfb, 0x8b); // medium changer interfaces
             IntPtr hDevInfo;
                 hDevInfo = SetupDiGetClassDevsA(ref StGuid, 0, System.IntPtr.Zero, DIGCF_PRESENT | DIGCF_DEVICEINTERFACE);
-                bool BUStatus;
+                bool Status;
 
                 if (hDevInfo.ToInt32() != -1)
                 {
-                    SP_DEVINFO_DATA strtInterfaceData = new SP_DEVINFO_DATA();
-                    strtInterfaceData.cbSize = 28;
-                    strtInterfaceData.DevInst = 0;
-                    strtInterfaceData.ClassGuid = Guid.Empty;
-                    strtInterfaceData.Reserved = 0;
-                    BUStatus = SetupDiEnumDeviceInfo(hDevInfo, DeviceIndex, strtInterfaceData);
-                    if (BUStatus == false)
+                    SP_DEVINFO_DATA DeviceInfoData = new SP_DEVINFO_DATA();
+                    DeviceInfoData.cbSize = 28;
+                    DeviceInfoData.DevInst = 0;
+                    DeviceInfoData.ClassGuid = Guid.Empty;
+                    DeviceInfoData.Reserved = 0;
+                    Status = SetupDiEnumDeviceInfo(hDevInfo, DeviceIndex, DeviceInfoData);
+                    if (Status == false)
                     {
                         SetupDiDestroyDeviceInfoList(hDevInfo);
                         DeviceName = "";
@@ -467,9 +467,9 @@ namespace VAIOChanger
                     }
                     StringBuilder DesBuffer = new StringBuilder(MAX_DEV_LEN);
  
-                    BUStatus = SetupDiGetDeviceRegistryPropertyA(hDevInfo, strtInterfaceData, (uint)SPDRP.SPDRP_PHYSICAL_DEVICE_OBJECT_NAME, 0, DesBuffer, MAX_DEV_LEN, (IntPtr)0);
+                    Status = SetupDiGetDeviceRegistryPropertyA(hDevInfo, DeviceInfoData, (uint)SPDRP.SPDRP_PHYSICAL_DEVICE_OBJECT_NAME, 0, DesBuffer, MAX_DEV_LEN, (IntPtr)0);
 
-                    if (BUStatus == false)
+                    if (Status == false)
                     {
                         SetupDiDestroyDeviceInfoList(hDevInfo);
                         DeviceName = "";
@@ -482,26 +482,26 @@ namespace VAIOChanger
                     InterfaceData.Reserved = (IntPtr)0;
                     InterfaceData.Flags = 0;
                     InterfaceData.Size = Marshal.SizeOf(InterfaceData);
-                    BUStatus = SetupDiEnumDeviceInterfaces(hDevInfo, null, ref StGuid, DeviceIndex, out InterfaceData);
+                    Status = SetupDiEnumDeviceInterfaces(hDevInfo, null, ref StGuid, DeviceIndex, out InterfaceData);
                    
-                    if (BUStatus == false)
+                    if (Status == false)
                     {
                         SetupDiDestroyDeviceInfoList(hDevInfo);
                         DeviceName = "";
                         return (-6);
                     }
-                    UInt32 nRequiredSize2 = 0;
+                    UInt32 nRequiredSize = 0;
 
-                    bool fg = SetupDiGetDeviceInterfaceDetail(hDevInfo, ref InterfaceData, System.IntPtr.Zero, 0, ref nRequiredSize2, System.IntPtr.Zero);
+                    bool fg = SetupDiGetDeviceInterfaceDetail(hDevInfo, ref InterfaceData, System.IntPtr.Zero, 0, ref nRequiredSize, System.IntPtr.Zero);
                    
                     if (fg == false)
                     {
-                        DeviceInterfaceDetailData test = new DeviceInterfaceDetailData();
-                        test.Size = 5;
-                        fg = SetupDiGetDeviceInterfaceDetail(hDevInfo, ref InterfaceData, ref test, nRequiredSize2, ref nRequiredSize2, System.IntPtr.Zero);
+                        DeviceInterfaceDetailData DetailData = new DeviceInterfaceDetailData();
+                        DetailData.Size = 5;
+                        fg = SetupDiGetDeviceInterfaceDetail(hDevInfo, ref InterfaceData, ref DetailData, nRequiredSize, ref nRequiredSize, System.IntPtr.Zero);
                         if (fg == true)
                         {
-                            DeviceName = test.DevicePath;
+                            DeviceName = DetailData.DevicePath;
                         }
                     }
                   
