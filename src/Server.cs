@@ -3,7 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.IO;
 using System.Text;
-using VNR = VAIOChanger.VAIOChgr;
+using VAIOChanger;
 using System.Windows.Forms;
 using System.Threading;
 using System.ComponentModel;
@@ -263,9 +263,9 @@ namespace TCPServer
 			int ret = 0;
 			for (int chgr = 0; chgr <= 8; chgr++)
 			{
-				ret = VNR.InitChanger(chgr, out chgrstr, out chgrhandle);
+				ret = VAIOChgr.InitChanger(chgr, out chgrstr, out chgrhandle);
                 if (ret == 0)
-                    VNR.CloseHandle(chgrhandle);
+                    VAIOChgr.CloseHandle(chgrhandle);
                 if (chgrstr == "000000000")
 					break; // no more changers attached
 				physicalmap = physicalmap.Substring(0, 1 + (chgr * 10)) + chgrstr + physicalmap.Substring(10 + (chgr * 10));
@@ -360,10 +360,10 @@ namespace TCPServer
 			string cmd = inmsg.Substring(0, 4);
 			string chgrphysical = "000000000";
 			string chgrmap = "";
-			string myvalue = "000000000";
+			string newmap = "000000000";
 			IntPtr currenthandle = new System.IntPtr();
 
-			bool nulldisc = false;
+			bool full = false;
 			cmdhdr commandcode = (cmdhdr)("(---(REQ(MNT(STS(MAP(CHG(STO".IndexOf(cmd) / 4);
 			int changer = 0;
 			int ret = 0;
@@ -421,7 +421,7 @@ namespace TCPServer
 					}
 
 					outmsg = "(MNTfailed)";
-					ret = VNR.MountDisc(changer, 0, slot);
+					ret = VAIOChgr.MountDisc(changer, 0, slot);
 					if (ret < 0)
 						break;
 					Thread.Sleep(2000);
@@ -445,11 +445,11 @@ namespace TCPServer
 					if ((changer > 9) | (changer < 0))
 						break;
 
-					ret = VNR.GetDriveStatus(changer, 0, ref nulldisc, ref slot);
+					ret = VAIOChgr.GetDriveStatus(changer, 0, ref full, ref slot);
 					if (ret < 0)
 						break;
 
-					outmsg = nulldisc ? "(STS" + changer.ToString() + slot.ToString().PadLeft(3, '0') + ")" : "(STS" + changer.ToString() + "Null)";
+					outmsg = full ? "(STS" + changer.ToString() + slot.ToString().PadLeft(3, '0') + ")" : "(STS" + changer.ToString() + "Null)";
 					break;
 				case cmdhdr.MAP:
 					// Set new changer map
@@ -466,13 +466,13 @@ namespace TCPServer
 					if ((changer > 9) | (changer < 0))
 						break;
 					chgrphysical = inmsg.Substring(6, 9);
-					myvalue = chgrmap.Substring(0,1+ changer * 10) + chgrphysical +  chgrmap.Substring(10+ changer * 10);
-					config.changermap = myvalue;
+					newmap = chgrmap.Substring(0,1+ changer * 10) + chgrphysical +  chgrmap.Substring(10+ changer * 10);
+					config.changermap = newmap;
 					config.Save();
 
 					// Determine corresponding physical changer and get its serial number
 					changer = GetChgrFromSerial(chgrphysical, physicalmap);
-					ret = VNR.InitChanger(changer, out chgrphysical, out currenthandle);
+					ret = VAIOChgr.InitChanger(changer, out chgrphysical, out currenthandle);
 					// Changer not found
 					if (chgrphysical == "000000000")
 					{
@@ -483,7 +483,7 @@ namespace TCPServer
 						outmsg = "(MAPok)";
 					}
                     if (ret == 0)
-					    VNR.CloseHandle(currenthandle);
+					    VAIOChgr.CloseHandle(currenthandle);
 					break;
 				case cmdhdr.CHG:
 					// Return mapping of changer
@@ -498,7 +498,7 @@ namespace TCPServer
 						break;
 					if (inmsg.Substring(5, 1) == "P")
 					{
-						ret = VNR.InitChanger(changer, out chgrphysical, out currenthandle);
+						ret = VAIOChgr.InitChanger(changer, out chgrphysical, out currenthandle);
 						if (chgrphysical == "000000000")
 						    outmsg = "(CHG" + changer.ToString() + "Err)";
 							
@@ -511,7 +511,7 @@ namespace TCPServer
                         outmsg = "(CHG" + changer.ToString() + "A" + chgrphysical + ")";
 					}
                     if (ret == 0)
-					    VNR.CloseHandle(currenthandle);
+					    VAIOChgr.CloseHandle(currenthandle);
 					break;
 				case cmdhdr.STO:
 					// Change disc timeout
@@ -624,16 +624,16 @@ namespace TCPServer
 			for (int chgr = 0; chgr <= 8; chgr++)
 			{
 				// See if changer is here
-				ret = VNR.InitChanger(chgr, out chgrstr, out chgrhandle);
+				ret = VAIOChgr.InitChanger(chgr, out chgrstr, out chgrhandle);
                 if(ret==0)
-                    VNR.CloseHandle(chgrhandle);
+                    VAIOChgr.CloseHandle(chgrhandle);
                 if (chgrstr == "000000000")
 					break; // no more changers attached
 				newphysical = newphysical.Substring(0, 1 + (chgr * 10)) + chgrstr + newphysical.Substring(10 + (chgr * 10));
 			}
 
 			if(ret==0)
-				VNR.CloseHandle(chgrhandle);
+				VAIOChgr.CloseHandle(chgrhandle);
 
 			config.Reload();
 			config.changermap = newphysical;
